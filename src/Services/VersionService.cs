@@ -12,7 +12,6 @@ public partial class VersionService
     private readonly IOptions<VersionOptions> Options;
     private readonly IHttpClientFactory HttpClientFactory;
     private const string VersionPath = "/app/version";
-    private const string GiteaServer = "https://git.panel.example";
     private const string GiteaRepository = "Moonlight-Panel/Moonlight";
 
     /// <summary>
@@ -38,7 +37,7 @@ public partial class VersionService
         var versions = new List<MoonlightVersion>();
         var httpClient = HttpClientFactory.CreateClient();
 
-        await using var tagsJsonStream = await httpClient.GetStreamAsync($"{GiteaServer}/api/v1/repos/{GiteaRepository}/tags");
+        await using var tagsJsonStream = await httpClient.GetStreamAsync($"{Options.Value.GiteaServer}/api/v1/repos/{GiteaRepository}/tags");
         var tagsJson = await JsonNode.ParseAsync(tagsJsonStream);
         var tagsArray = tagsJson?.AsArray() ?? [];
 
@@ -59,7 +58,7 @@ public partial class VersionService
             versions.Add(new MoonlightVersion(name, name.EndsWith('b'), false, createdAt));
         }
 
-        await using var branchesJsonStream = await httpClient.GetStreamAsync($"{GiteaServer}/api/v1/repos/{GiteaRepository}/branches");
+        await using var branchesJsonStream = await httpClient.GetStreamAsync($"{Options.Value.GiteaServer}/api/v1/repos/{GiteaRepository}/branches");
         var branchesJson = await JsonNode.ParseAsync(branchesJsonStream);
         var branchesArray = branchesJson?.AsArray() ?? [];
 

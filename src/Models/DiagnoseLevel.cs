@@ -1,0 +1,8 @@
+namespace Moonlight.Api.Models;
+
+public enum DiagnoseLevel
+{
+    Error,
+    Warning,
+    Healthy
+}

@@ -1,0 +1,1 @@
+await Moonlight.Api.StartupHandler.RunAsync(args, [new Moonlight.Api.CorePlugin()]);

@@ -1,0 +1,3 @@
+namespace Moonlight.Shared.Http.Responses.Admin.Users;
+
+public record UserDto(int Id, string Username, string Email);

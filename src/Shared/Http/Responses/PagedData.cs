@@ -1,0 +1,3 @@
+namespace Moonlight.Shared.Http.Responses;
+
+public record PagedData<T>(T[] Items, int TotalCount);
