@@ -20,8 +20,10 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         match = ROUTE.match(self.path.split("?")[0])
         repository = match and os.path.join(FOLDER, match[1], match[2])
+        # The ceiling keeps git from answering with a repository that merely encloses the folder.
+        ceiling = dict(os.environ, GIT_CEILING_DIRECTORIES=os.path.dirname(os.path.abspath(repository or ".")))
         if not match or ".." in match[1] + match[2] or subprocess.run(
-                ["git", "-C", repository, "rev-parse", "--git-dir"], capture_output=True).returncode != 0:
+                ["git", "-C", repository, "rev-parse", "--git-dir"], capture_output=True, env=ceiling).returncode != 0:
             self.send_error(404)
             return
         body = json.dumps(list(refs(repository, match[3]))).encode()
