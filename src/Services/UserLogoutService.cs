@@ -27,8 +27,8 @@ public class UserLogoutService
         User user = await Repository.Query().FirstOrDefaultAsync(x => x.Id == userId) ?? throw new AggregateException($"User with id {userId} not found");
         
         // If a hook throws, no timestamp is written and existing sessions stay valid.
-        foreach (var deletionHook in Hooks)
-            await deletionHook.ExecuteAsync(user);
+        foreach (var logoutHook in Hooks)
+            await logoutHook.ExecuteAsync(user);
 
         // Stamping the current UTC time invalidates every session issued before now.
         user.InvalidateTimestamp = DateTimeOffset.UtcNow;
